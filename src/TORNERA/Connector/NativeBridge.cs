@@ -165,7 +165,7 @@ public static class NativeBridge
                 return new Reply(request.RequestId, Strings.StringTable.GetString479(),
                     Strings.StringTable.GetString480());
             List<FrameResult> results = Core.Run(doc, choices, request.Preview,
-                ids: args.Ids.ToHashSet(), force: force);
+                scope: args.Ids.ToHashSet(), allowSingleTrial: force);
             // Overwrites any earlier results stored for this document.
             Commands.Last[doc] = results;
             // Any result with the special status takes precedence. Otherwise the reply status
