@@ -55,8 +55,8 @@ public sealed class MappingForm : Form
         Control[] controls = Controls.Cast<Control>().ToArray();
         // Found by text prefix, so the label's text must still start with that string when this
         // runs.
-        Label family = controls.OfType<Label>().First(x => x.Text.StartsWith(StringTable.GetString493()));
-        Button browse = controls.OfType<Button>().First(x => x.Text.StartsWith(StringTable.GetString494()));
+        Label family = controls.OfType<Label>().First(x => x.Text.StartsWith(StringTable.GetString278()));
+        Button browse = controls.OfType<Button>().First(x => x.Text.StartsWith(StringTable.GetString280()));
         // Located by its constructor text before that text is replaced further down, so this
         // lookup has to come first.
         Button defaults = controls.OfType<Button>().First(x => x.Text == StringTable.GetString281());

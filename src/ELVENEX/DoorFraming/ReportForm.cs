@@ -54,7 +54,7 @@ public sealed class ReportForm : Form
         filterPanel.Controls.Add(new Label { Text = "View", AutoSize = true, Padding = new Padding(0, 6, 8, 0) });
         filter.DropDownStyle = ComboBoxStyle.DropDownList;
         filter.Width = 210;
-        filter.Items.AddRange(new object[] { "All rows", "Need decision", StringTable.GetString204(), "Already sufficient", StringTable.GetString211() });
+        filter.Items.AddRange(new object[] { "Need decision", "All rows", StringTable.GetString204(), "Already sufficient", StringTable.GetString211() });
         // Index 1 falls to the catch-all arm in Shown(). So when no row has either status that
         // index 0 matches, the form opens on every row instead of an empty grid.
         filter.SelectedIndex = !rows.Any(r => r.Status == StringTable.GetString204() || r.Status == StringTable.GetString213()) ? 1 : 0;
@@ -93,8 +93,8 @@ public sealed class ReportForm : Form
         layout.RowStyles[3].Height = 78f;
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 10, 0, 0) };
-        AddButton(buttons, "SELECT SHOWN WALLS", () => Select(walls: false));
-        AddButton(buttons, "SELECT SHOWN DOORS", () => Select(walls: true));
+        AddButton(buttons, "SELECT SHOWN WALLS", () => Select(walls: true));
+        AddButton(buttons, "SELECT SHOWN DOORS", () => Select(walls: false));
         AddButton(buttons, "Export XLSX report", () => Export("xlsx"));
         AddButton(buttons, "Export CSV / Excel", () => Export("csv"));
         AddButton(buttons, "Export JSON backup", () => Export("json"));
