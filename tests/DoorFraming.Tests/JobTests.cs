@@ -18,6 +18,8 @@ public class JobTests
     /// <summary>Picks each wall's structure layer and ticks the rows for which a frame type was suggested.</summary>
     static void MapStructureLayers(MappingForm form)
     {
+        // Leaves the cell a single-row grid starts editing, as a click elsewhere would.
+        Grid(form).CurrentCell = null;
         foreach (DataGridViewRow row in Grid(form).Rows)
         {
             var layerCell = (DataGridViewComboBoxCell)row.Cells["S286"];
@@ -164,7 +166,7 @@ public class JobTests
         string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         foreach (string extension in new[] { "xlsx", "csv", "json" }) ReportWriter.Export(Path.Combine(folder, "report." + extension), rows, "Sample");
         Assert.Equal(ReportWriter.Values(rows[0]), MiniExcel.Query(Path.Combine(folder, "report.xlsx"), useHeaderRow: true).Cast<IDictionary<string, object>>().First().Values.Select(v => v?.ToString() ?? ""));
-        Assert.StartsWith(string.Join(",", ReportWriter.Headers), File.ReadAllText(Path.Combine(folder, "report.csv")));
+        Assert.Equal(ReportWriter.Values(rows[0]), MiniExcel.Query(Path.Combine(folder, "report.csv"), useHeaderRow: true).Cast<IDictionary<string, object>>().First().Values.Select(v => v?.ToString() ?? ""));
         using JsonDocument json = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "report.json")));
         Assert.Equal("Sample", json.RootElement.GetProperty("project").GetString());
         Assert.Equal(rows.Count, json.RootElement.GetProperty("rows").GetArrayLength());
