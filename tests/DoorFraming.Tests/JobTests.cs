@@ -165,8 +165,8 @@ public class JobTests
 
         string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         foreach (string extension in new[] { "xlsx", "csv", "json" }) ReportWriter.Export(Path.Combine(folder, "report." + extension), rows, "Sample");
-        Assert.Equal(ReportWriter.Values(rows[0]), MiniExcel.Query(Path.Combine(folder, "report.xlsx"), useHeaderRow: true).Cast<IDictionary<string, object>>().First().Values.Select(v => v?.ToString() ?? ""));
-        Assert.Equal(ReportWriter.Values(rows[0]), MiniExcel.Query(Path.Combine(folder, "report.csv"), useHeaderRow: true).Cast<IDictionary<string, object>>().First().Values.Select(v => v?.ToString() ?? ""));
+        foreach (string extension in new[] { "xlsx", "csv" })
+            Assert.Equal(ReportWriter.Values(rows[0]), MiniExcel.Query(Path.Combine(folder, "report." + extension), useHeaderRow: true).Cast<IDictionary<string, object>>().First().Values.Select(v => v?.ToString() ?? ""));
         using JsonDocument json = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "report.json")));
         Assert.Equal("Sample", json.RootElement.GetProperty("project").GetString());
         Assert.Equal(rows.Count, json.RootElement.GetProperty("rows").GetArrayLength());

@@ -20,12 +20,7 @@ public class RuleTests
 
     static FrameResult Row(List<FrameResult> rows, long door) => rows.Single(r => r.DoorId == door);
 
-    static string Family(string from, string to)
-    {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-        File.WriteAllText(path, File.ReadAllText(Core.FamilyPath).Replace(from, to));
-        return path;
-    }
+    static string Family(string from, string to) => Model.Edited(from, to, Core.FamilyPath);
 
     [Fact]
     public void SuggestPrefersOneChannelMatchThenOneStudMatch()

@@ -69,11 +69,11 @@ static class Model
 
     public static Document Open(string path = null) => Open(out _, path).ActiveUIDocument.Document;
 
-    /// <summary>A copy of the sample model with its text changed.</summary>
-    public static string Edited(string from, string to)
+    /// <summary>A copy of the sample model, or of another model or family file, with its text changed.</summary>
+    public static string Edited(string from, string to, string source = null)
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-        File.WriteAllText(path, File.ReadAllText(Sample).Replace(from, to));
+        File.WriteAllText(path, File.ReadAllText(source ?? Sample).Replace(from, to));
         return path;
     }
 
