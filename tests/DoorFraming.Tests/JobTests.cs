@@ -145,6 +145,7 @@ public class JobTests
     {
         UIApplication ui = Model.Open(out _);
         List<FrameResult> rows = Core.Run(ui.ActiveUIDocument.Document, new Dictionary<long, Choice> { [20] = new Choice(1, "Frame 75", false, 10, 5) }, dryRun: true);
+        rows[0].Status = "S213";
         int shownAtFirst = 0;
         using (Ui dialogs = new())
         {
@@ -153,6 +154,11 @@ public class JobTests
                 ComboBox filter = Ui.All(form).OfType<ComboBox>().Single();
                 Assert.Equal("Need decision", filter.Text);
                 shownAtFirst = Grid(form).Rows.Count;
+                for (int index = 2; index < 5; index++)
+                {
+                    filter.SelectedIndex = index;
+                    Assert.Equal(rows.Count(r => r.Status == filter.Text), Grid(form).Rows.Count);
+                }
                 filter.SelectedIndex = 1;
                 Assert.Equal(rows.Count, Grid(form).Rows.Count);
                 Grid(form).SelectAll();
@@ -160,7 +166,7 @@ public class JobTests
             });
             ReportForm.ShowResults(new ExternalCommandData(ui), rows);
         }
-        Assert.Equal(3, shownAtFirst);
+        Assert.Equal(4, shownAtFirst);
         Assert.Equal(new long[] { 30, 31, 32, 33 }, ui.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value).OrderBy(x => x));
 
         string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;

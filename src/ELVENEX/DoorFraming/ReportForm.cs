@@ -54,7 +54,7 @@ public sealed class ReportForm : Form
         filterPanel.Controls.Add(new Label { Text = "View", AutoSize = true, Padding = new Padding(0, 6, 8, 0) });
         filter.DropDownStyle = ComboBoxStyle.DropDownList;
         filter.Width = 210;
-        filter.Items.AddRange(new object[] { "Need decision", "All rows", StringTable.GetString204(), "Already sufficient", StringTable.GetString211() });
+        filter.Items.AddRange(new object[] { "Need decision", "All rows", StringTable.GetString204(), StringTable.GetString213(), StringTable.GetString211() });
         // Index 1 falls to the catch-all arm in Shown(). So when no row has either status that
         // index 0 matches, the form opens on every row instead of an empty grid.
         filter.SelectedIndex = !rows.Any(r => r.Status == StringTable.GetString204() || r.Status == StringTable.GetString213()) ? 1 : 0;

@@ -42,7 +42,8 @@ public static class NativeBridge
             // flag.
             HashSet<long> ids = arguments.GetProperty(Strings.StringTable.GetString454()).EnumerateArray()
                 .Select(x => x.GetInt64()).ToHashSet();
-            global::Autodesk.Revit.DB.Document doc = ui.ActiveUIDocument.Document;
+            global::Autodesk.Revit.DB.Document doc = ui.ActiveUIDocument?.Document ??
+                throw new InvalidOperationException(Strings.StringTable.GetString472());
             if (!Licence.Check(ids.Count == 1, out string licence))
             {
                 return new Reply(request.RequestId, Strings.StringTable.GetString455(), licence);
