@@ -228,7 +228,7 @@ namespace ELVENEX.DoorFraming
         static List<XYZ> Solid(FamilyInstance frame)
         {
             List<XYZ> points = new List<XYZ>();
-            Collect(frame.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), ref points);
+            Collect(frame.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), points);
             if (points.Count == 0) throw new InvalidOperationException(StringTable.GetString191());
             return points;
         }
@@ -277,7 +277,7 @@ namespace ELVENEX.DoorFraming
             // Rules.Opening takes the door size in millimetres plus the side and top allowances
             // and returns the target width and height, which are converted back to feet.
             var target = Rules.Opening(opening * 304.8, height * 304.8, choice.SideMm, choice.TopMm);
-            opening = target.Item1 / 304.8; height = target.Item2 / 304.8;
+            opening = target.width / 304.8; height = target.height / 304.8;
             Set(frame, StringTable.GetString180(), 0); Set(frame, StringTable.GetString177(), opening); Set(frame, StringTable.GetString178(), height);
             // level is the height from the door's point to the wall's top. A wall without a
             // bounding box throws.
@@ -298,14 +298,14 @@ namespace ELVENEX.DoorFraming
             // so placement stops.
             if (Math.Abs(Math.Abs(scale) - 1) > 0.02) throw new InvalidOperationException(StringTable.GetString198());
             List<double> widths = wall.WallType.GetCompoundStructure().GetLayers().Select(l => l.Width).ToList();
-            // target2 is the face plane's position along the normal minus the depth Rules.Offset
-            // derives from the layer widths and the chosen layer or wall centre.
-            double target2 = host.f.Origin.DotProduct(normal) - Rules.Offset(widths, choice.LayerIndex, choice.WallCentre);
-            // Solves the linear relation for the parameter; with p0 1.0, target2 0.8 and scale -1
-            // it sets 0.2.
-            Set(frame, StringTable.GetString179(), (target2 - p0) / scale); doc.Regenerate();
+            // targetOffset is the face plane's position along the normal minus the depth
+            // Rules.Offset derives from the layer widths and the chosen layer or wall centre.
+            double targetOffset = host.f.Origin.DotProduct(normal) - Rules.Offset(widths, choice.LayerIndex, choice.WallCentre);
+            // Solves the linear relation for the parameter; with p0 1.0, targetOffset 0.8 and
+            // scale -1 it sets 0.2.
+            Set(frame, StringTable.GetString179(), (targetOffset - p0) / scale); doc.Regenerate();
             // The result must land within half a millimetre of the target.
-            if (Math.Abs(Offset(frame, normal) - target2) > 0.5 / 304.8) throw new InvalidOperationException(StringTable.GetString199());
+            if (Math.Abs(Offset(frame, normal) - targetOffset) > 0.5 / 304.8) throw new InvalidOperationException(StringTable.GetString199());
             // The frame's location point must still sit at the height of the host point.
             if (!(frame.Location is LocationPoint p) || Math.Abs(p.Point.Z - host.p.Z) > 0.5 / 304.8)
                 throw new InvalidOperationException(StringTable.GetString200());
@@ -419,10 +419,10 @@ namespace ELVENEX.DoorFraming
         /// <summary>
         /// Recurses into instance geometry, and the volume threshold excludes empty solids.
         /// </summary>
-        static void Collect(GeometryElement e, ref List<XYZ> points)
+        static void Collect(GeometryElement e, List<XYZ> points)
         {
             foreach (GeometryObject o in e)
-                if (o is GeometryInstance i) Collect(i.GetInstanceGeometry(), ref points);
+                if (o is GeometryInstance i) Collect(i.GetInstanceGeometry(), points);
                 else if (o is Solid s && s.Volume > 0.0000000001)
                     foreach (Face f in s.Faces) points.AddRange(f.Triangulate().Vertices);
         }
