@@ -11,8 +11,6 @@ namespace TORNERA.Connector;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -37,12 +35,11 @@ public static class NativeBridge
 
         public Reply Execute(Request request)
         {
-            JsonElement arguments = request.Arguments;
             // Duplicate ids collapse in the HashSet, so [7, 7] counts as one door for the licence
             // flag.
-            HashSet<long> ids = arguments.GetProperty(Strings.StringTable.GetString454()).EnumerateArray()
+            HashSet<long> ids = request.Arguments.GetProperty(Strings.StringTable.GetString454()).EnumerateArray()
                 .Select(x => x.GetInt64()).ToHashSet();
-            global::Autodesk.Revit.DB.Document doc = ui.ActiveUIDocument?.Document ??
+            Document doc = ui.ActiveUIDocument?.Document ??
                 throw new InvalidOperationException(Strings.StringTable.GetString472());
             if (!Licence.Check(ids.Count == 1, out string licence))
             {
