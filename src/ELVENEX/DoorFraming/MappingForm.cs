@@ -3,7 +3,7 @@
  * Choices once the dialog closes with OK. The constructor first creates every control at fixed
  * coordinates, fills one grid row per WallRow and wires the edit handlers, then calls BuildLayout,
  * which finds those controls again by their text, clears the form and re-docks them in a resizable
- * table layout. Grid edits flow through CellValueChanged to RefreshCatalog, Recompute and the
+ * table layout. Grid edits flow through CellValueChanged to SuggestType, Recompute and the
  * summary update, while loading another family replaces the catalog field and resets every row's
  * type list. Run checks the ticked rows and turns them into Choice entries keyed by wall id.
  */
@@ -32,7 +32,7 @@ public sealed class MappingForm : Form
     readonly ComboBox depth = new();
     /// <summary>
     /// Frame types offered in every type cell; replaced as a whole by a successful family load and
-    /// read by RefreshCatalog for suggestions and by Run to check the chosen type name.
+    /// read by SuggestType for suggestions and by Run to check the chosen type name.
     /// </summary>
     List<FrameType> catalog;
     /// <summary>Visible layers per host wall.</summary>
@@ -449,7 +449,7 @@ public sealed class MappingForm : Form
 
         // Loads the frame types of the given family and, on success, swaps the catalog, the stored
         // path and the label text, then resets each row: unchecks it, rebuilds its type list and
-        // lets RefreshCatalog suggest a type for the current layer. Any failure, including an
+        // lets SuggestType suggest a type for the current layer. Any failure, including an
         // empty catalog, is shown in a message box and leaves the previous catalog, path and rows
         // as they were.
         void LoadFamily(string path)
@@ -476,7 +476,7 @@ public sealed class MappingForm : Form
                     typeCell.Items.Add(StringTable.GetString297());
                     foreach (FrameType type in this.catalog) typeCell.Items.Add(type.Name);
                     typeCell.Value = StringTable.GetString297();
-                    RefreshCatalog(row);
+                    SuggestType(row);
                 }
             }
             catch (Exception x)
@@ -524,7 +524,7 @@ public sealed class MappingForm : Form
         grid.Columns.Add(new DataGridViewComboBoxColumn { Name = StringTable.GetString286(), HeaderText = StringTable.GetString287(), Width = 225 });
         grid.Columns.Add(new DataGridViewComboBoxColumn { Name = StringTable.GetString288(), HeaderText = StringTable.GetString289(), Width = 220 });
         // The gap columns are the only editable text columns; their values feed Recompute and Run
-        // through mm.
+        // through ParseGap.
         AddColumn(StringTable.GetString267(), StringTable.GetString290(), 75, false);
         AddColumn(StringTable.GetString268(), StringTable.GetString291(), 65, false);
         AddColumn(StringTable.GetString269(), StringTable.GetString292(), 185, true);
@@ -535,7 +535,7 @@ public sealed class MappingForm : Form
         {
             DataGridViewRow row = grid.Rows[grid.Rows.Add()];
             row.Tag = wr;
-            // Both gaps start at 0, which mm accepts, so each row can be computed at once.
+            // Both gaps start at 0, which ParseGap accepts, so each row can be computed at once.
             row.Cells[StringTable.GetString267()].Value = 0;
             row.Cells[StringTable.GetString268()].Value = 0;
             row.Cells[StringTable.GetString282()].Value = false;
@@ -576,7 +576,7 @@ public sealed class MappingForm : Form
             {
                 // A single framed layer is preselected and a catalog type is suggested for it.
                 row.Cells[StringTable.GetString286()].Value = sel[0].ToString();
-                RefreshCatalog(row);
+                SuggestType(row);
             }
             // Handlers are attached only after this loop, so writes made here trigger none of the
             // grid's change logic.
@@ -585,7 +585,7 @@ public sealed class MappingForm : Form
 
         // Runs before the summary handler added in BuildLayout, since handlers run in subscription
         // order.
-        grid.CellValueChanged += (s, d) => OnGridCellClick(d);
+        grid.CellValueChanged += (s, d) => OnGridCellValueChanged(d);
         // Commits checkbox and combo edits as soon as they become dirty, so CellValueChanged fires
         // on the click or selection rather than when the cell loses focus.
         grid.CurrentCellDirtyStateChanged += (s, d) =>
@@ -639,7 +639,7 @@ public sealed class MappingForm : Form
     /// and writes a matching status text. Changing the layer therefore discards any type picked by
     /// hand.
     /// </summary>
-    void RefreshCatalog(DataGridViewRow row)
+    void SuggestType(DataGridViewRow row)
     {
         WallRow wr = (WallRow)row.Tag;
         string suggested = null;
@@ -654,7 +654,7 @@ public sealed class MappingForm : Form
     /// triggers a type suggestion, and a gap change recomputes the openings. The summary handler
     /// added later then rewrites the status column.
     /// </summary>
-    void OnGridCellClick(DataGridViewCellEventArgs e)
+    void OnGridCellValueChanged(DataGridViewCellEventArgs e)
     {
         if (e.RowIndex >= 0 && e.ColumnIndex == grid.Columns[StringTable.GetString288()].Index)
         {
@@ -667,7 +667,7 @@ public sealed class MappingForm : Form
                 row.Cells[StringTable.GetString255()].Value = StringTable.GetString506();
             }
         }
-        if (e.RowIndex >= 0 && e.ColumnIndex == grid.Columns[StringTable.GetString286()].Index) RefreshCatalog(grid.Rows[e.RowIndex]);
+        if (e.RowIndex >= 0 && e.ColumnIndex == grid.Columns[StringTable.GetString286()].Index) SuggestType(grid.Rows[e.RowIndex]);
         if (e.RowIndex >= 0 && (e.ColumnIndex == grid.Columns[StringTable.GetString267()].Index
             || e.ColumnIndex == grid.Columns[StringTable.GetString268()].Index)) Recompute(grid.Rows[e.RowIndex]);
     }
@@ -679,7 +679,7 @@ public sealed class MappingForm : Form
         // an error text into the opening cell and sets the row's error text.
         try
         {
-            double gapWidth = mm(row, StringTable.GetString267()), gapHeight = mm(row, StringTable.GetString268());
+            double gapWidth = ParseGap(row, StringTable.GetString267()), gapHeight = ParseGap(row, StringTable.GetString268());
             List<(long Door, double W, double H)> opens = new();
             // Door sizes are read in feet and converted to millimetres so they match the gap units
             // passed to Rules.Opening.
@@ -744,7 +744,7 @@ public sealed class MappingForm : Form
                 // combo's first entry.
                 Choices[wr.Id] = new Choice(layer.Index, type,
                     depth.SelectedIndex == 0,
-                    mm(row, StringTable.GetString267()), mm(row, StringTable.GetString268()));
+                    ParseGap(row, StringTable.GetString267()), ParseGap(row, StringTable.GetString268()));
             }
             catch (Exception x) { MessageBox.Show(this, x.Message, StringTable.GetString311()); return; }
         }
@@ -758,7 +758,7 @@ public sealed class MappingForm : Form
     /// sign, a decimal point and an exponent but no group separators. NaN, infinities and negatives
     /// raise an ArgumentException that Recompute and Run show to the user, while zero is accepted.
     /// </summary>
-    private static double mm(DataGridViewRow row, string col)
+    private static double ParseGap(DataGridViewRow row, string col)
     {
         double value;
         if (!double.TryParse(
